@@ -292,9 +292,8 @@ namespace PCI3120_NET
             IntPtr newHandle = IntPtr.Zero;
             int errCode;
 
-            // Board indexes are zero-based, yet index == boardCount is allowed through; the driver
-            // call then decides whether it succeeds.
-            if ((index < 0) || (index > boardCount))
+            // Board indexes are zero-based, so index == boardCount is refused too.
+            if ((index < 0) || (index >= boardCount))
             {
                 // index given as parameter not valid
                 Console.WriteLine("index not valid");
@@ -343,10 +342,9 @@ namespace PCI3120_NET
         // This event is raised on overflow on PLD emplacement
         protected virtual void OnPldFifoOverflowEventReceived()
         {
-            // The event is read twice, so a handler removed on another thread between the check
-            // and the call can leave a null delegate and throw.
-            if (PldFifoOverflowEventReceived != null)
-                PldFifoOverflowEventReceived(this);
+            PldFifoOverflowEventHandler handler = PldFifoOverflowEventReceived;
+            if (handler != null)
+                handler(this);
         }
 
         // Stock the value of each interruption
@@ -413,14 +411,16 @@ namespace PCI3120_NET
 
         protected virtual void OnAnalogInputEventReceived(AnalogInputEventArgs eventArgs)
         {
-            if (AnalogInputEventReceived != null)
-                AnalogInputEventReceived(this, eventArgs);
+            AnalogInputEventHandler handler = AnalogInputEventReceived;
+            if (handler != null)
+                handler(this, eventArgs);
         }
 
         protected virtual void OnEndOfSequenceEventReceived(EndOfSequenceEventArgs eventArgs)
         {
-            if (EndOfSequenceEventReceived != null)
-                EndOfSequenceEventReceived(this, eventArgs);
+            EndOfSequenceEventHandler handler = EndOfSequenceEventReceived;
+            if (handler != null)
+                handler(this, eventArgs);
         }
 
         // set the analog input mode
@@ -516,8 +516,9 @@ namespace PCI3120_NET
 
         protected virtual void OnTimerWatchdogEventReceived(TimerWatchdogEventArgs eventArgs)
         {
-            if (TimerWatchdogEventReceived != null)
-                TimerWatchdogEventReceived(this, eventArgs);
+            TimerWatchdogEventHandler handler = TimerWatchdogEventReceived;
+            if (handler != null)
+                handler(this, eventArgs);
         }
 
         // initialize and start the timer/watchdog operation
