@@ -239,7 +239,7 @@ namespace PCI3120_NET
         /// IntPtr.Zero until OpenBoard assigns the driver handle; every call uses it as is.
         /// </summary>
         private IntPtr handle;
-        private TimerWatchdogEventArgs TimerWatchdogEventArgs;
+        private TimerWatchdogEventArgs timerWatchdogEventArgs;
         private AnalogInputEventArgs analogInputEventArgs;
         private EndOfSequenceEventArgs endOfSequenceEventArgs;
 
@@ -264,7 +264,7 @@ namespace PCI3120_NET
         {
             index = -1;
             handle = IntPtr.Zero;
-            TimerWatchdogEventArgs = new TimerWatchdogEventArgs();
+            timerWatchdogEventArgs = new TimerWatchdogEventArgs();
             analogInputEventArgs = new AnalogInputEventArgs();
             endOfSequenceEventArgs = new EndOfSequenceEventArgs();
             // The delegate is stored in a field so it lives as long as this object; if it were
@@ -387,9 +387,9 @@ namespace PCI3120_NET
             }
             else if (((mask & 0x10) == 0x10) || ((mask & 0x20) == 0x20))
             {
-                this.TimerWatchdogEventArgs.InterruptMask = mask;
-                this.TimerWatchdogEventArgs.FifoOverflow = overflow;
-                this.OnTimerWatchdogEventReceived(this.TimerWatchdogEventArgs);
+                this.timerWatchdogEventArgs.InterruptMask = mask;
+                this.timerWatchdogEventArgs.FifoOverflow = overflow;
+                this.OnTimerWatchdogEventReceived(this.timerWatchdogEventArgs);
             }
         }
 
