@@ -336,7 +336,7 @@ namespace PCI3120_NET
                 return -1;
             }
 
-            return (int)boardNumber;
+            return boardNumber;
         }
 
         // This event is raised on overflow on PLD emplacement
